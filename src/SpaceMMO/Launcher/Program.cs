@@ -133,7 +133,7 @@ internal sealed class LauncherWindow : Form {
     async Task ListenForPlay() {
         while (!shutdown.IsCancellationRequested) {
             try {
-                using var pipe = new NamedPipeServerStream("SpaceMMO.Launcher.Play", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                using var pipe = new NamedPipeServerStream("SpaceMMO.Launcher.Play", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync(shutdown.Token);
                 using var deadline = CancellationTokenSource.CreateLinkedTokenSource(shutdown.Token);
                 deadline.CancelAfter(3000);

@@ -30,7 +30,7 @@ internal static class SelfUpdate
             // The declared length is rejected early, but the loop below still enforces the limit
             // because the header can be absent or wrong.
             if(response.Content.Headers.ContentLength>limit)throw new InvalidDataException("Launcher download exceeds limit.");
-            await using var input=await response.Content.ReadAsStreamAsync(deadline.Token);
+            using var input=await response.Content.ReadAsStreamAsync(deadline.Token);
             using var result=new MemoryStream();
             var buffer=new byte[64*1024];int n;
             while((n=await input.ReadAsync(buffer,deadline.Token))>0)
@@ -56,7 +56,7 @@ internal static class SelfUpdate
         // update resumes without downloading again.
         if(!await Protocol.Matches(payload,release.Size,release.Hash,ct))
         {
-            await using(var output=new FileStream(payload,FileMode.Create,FileAccess.Write,FileShare.None,1<<16,true))
+            using(var output=new FileStream(payload,FileMode.Create,FileAccess.Write,FileShare.None,1<<16,true))
             {
                 long done=0;
                 foreach(var part in release.Parts)
@@ -76,7 +76,7 @@ internal static class SelfUpdate
         var helper=Protocol.SafePath(stage,"apply.exe");
         // The helper is a copy of this executable run from the stage folder, so the launcher file
         // itself is free to be replaced.
-        File.Copy(Environment.ProcessPath!,helper,true);
+        File.Copy(Assembly.GetEntryAssembly()!.Location,helper,true);
         var start=new ProcessStartInfo(helper){UseShellExecute=false,WorkingDirectory=root,ArgumentList={"--apply-launcher-update",root}};
         start.ArgumentList.Add(Environment.ProcessId.ToString());
         // The start time is passed with the process id so the helper does not wait on an unrelated
