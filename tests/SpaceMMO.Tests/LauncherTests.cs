@@ -54,7 +54,9 @@ public sealed class LauncherTests : IDisposable {
     public void APlayLinkInstallsTheGameAndStartsIt() {
         using var launcher = Start("spacemmo://play");
         AssertGameStarts(launcher);
+        // The published launcher is this one's own sequence, so it is never installed again.
         Assert.Equal("1", Read("launcher.ready"));
+        Assert.False(Directory.Exists(Marker("self-update")));
     }
 
     [Fact]
