@@ -51,12 +51,16 @@ public sealed class LauncherTests : IDisposable {
     string Read(string marker) { try { return File.ReadAllText(Marker(marker)); } catch (IOException) { return ""; } }
 
     [Fact]
-    public void APlayLinkInstallsTheGameAndStartsIt() {
+    public async Task APlayLinkInstallsTheGameAndStartsIt() {
         using var launcher = Start("spacemmo://play");
         AssertGameStarts(launcher);
         // The published launcher is this one's own sequence, so it is never installed again.
         Assert.Equal("1", Read("launcher.ready"));
         Assert.False(Directory.Exists(Marker("self-update")));
+        // A play request while the game runs is dropped, not kept for the minute's check after exit.
+        using (var pipe = new NamedPipeClientStream(".", "SpaceMMO.Launcher.Play", PipeDirection.Out)) { pipe.Connect(30000); pipe.WriteByte(1); }
+        var again = Task.Run(() => launcher.StandardOutput.ReadLine());
+        Assert.NotSame(again, await Task.WhenAny(again, Task.Delay(TimeSpan.FromSeconds(75))));
     }
 
     [Fact]

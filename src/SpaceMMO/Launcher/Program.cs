@@ -163,8 +163,9 @@ internal sealed class LauncherWindow : Form {
             // When a newer launcher is being applied this window closes, and the rest of the run
             // is skipped.
             if (await SelfUpdate.Check(settings, message => status.Text = message, playRequested, shutdown.Token)) { Close(); return; }
-            // Game files are never touched while the game is running.
-            if (GameRunning()) { status.Text = "Game running — game updates resume after exit"; return; }
+            // Game files are never touched while the game is running, and a play request made
+            // meanwhile is dropped rather than replayed once the game exits.
+            if (GameRunning()) { playRequested = false; status.Text = "Game running — game updates resume after exit"; return; }
             // Progress is a percentage clamped to 0 to 100; for example 3 of 12 done gives 25. A
             // zero total shows 0 instead of dividing by zero. The check on IsDisposed stops
             // reports arriving after close from touching disposed controls.
