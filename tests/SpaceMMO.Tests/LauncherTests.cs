@@ -48,6 +48,8 @@ public sealed class LauncherTests : IDisposable {
         Assert.True(line.Wait(TimeSpan.FromSeconds(90)), "The game did not start");
         Assert.Contains($"started in {Path.Combine(root, "home", ".local", "share", "SpaceMMO", "Game", "1.0")}", line.Result);
     }
+    // Byte 1 on the pipe, as a second copy sends for a play link.
+    static void SendPlay() { using var pipe = new NamedPipeClientStream(".", "SpaceMMO.Launcher.Play", PipeDirection.Out); pipe.Connect(30000); pipe.WriteByte(1); }
     string Read(string marker) { try { return File.ReadAllText(Marker(marker)); } catch (IOException) { return ""; } }
 
     [Fact]
@@ -58,7 +60,7 @@ public sealed class LauncherTests : IDisposable {
         Assert.Equal("1", Read("launcher.ready"));
         Assert.False(Directory.Exists(Marker("self-update")));
         // A play request while the game runs is dropped, not kept for the minute's check after exit.
-        using (var pipe = new NamedPipeClientStream(".", "SpaceMMO.Launcher.Play", PipeDirection.Out)) { pipe.Connect(30000); pipe.WriteByte(1); }
+        SendPlay();
         var again = Task.Run(() => launcher.StandardOutput.ReadLine());
         Assert.NotSame(again, await Task.WhenAny(again, Task.Delay(TimeSpan.FromSeconds(75))));
     }
@@ -67,7 +69,7 @@ public sealed class LauncherTests : IDisposable {
     public void PlayByteOnThePipeStartsTheGame() {
         using var launcher = Start();
         WaitFor(() => File.Exists(Marker("launcher.ready")));
-        using (var pipe = new NamedPipeClientStream(".", "SpaceMMO.Launcher.Play", PipeDirection.Out)) { pipe.Connect(30000); pipe.WriteByte(1); }
+        SendPlay();
         AssertGameStarts(launcher);
     }
 
