@@ -204,7 +204,7 @@ internal sealed class Hero : Panel {
         // A fixed seed keeps the stars in the same places on every repaint; Math.Max guards
         // against a zero-sized panel.
         Random random = new(7);
-        for (int i = 0; i < 95; i++) { int x = random.Next(Math.Max(Width, 1)), y = random.Next(Math.Max(Height, 1)); using var dot = new System.Drawing.SolidBrush(Color.FromArgb(random.Next(40, 160), 210, 230, 240)); g.FillEllipse(dot, x, y, 2, 2); }
+        for (int i = 0; i < 95; i++) { int x = random.Next(Math.Max(Width, 1)), y = random.Next(Math.Max(Height, 1)); using var dot = new SolidBrush(Color.FromArgb(random.Next(40, 160), 210, 230, 240)); g.FillEllipse(dot, x, y, 2, 2); }
         var planet = new Rectangle(Width - 300, 34, 310, 310);
         using var p = new System.Drawing.Drawing2D.LinearGradientBrush(planet, Color.FromArgb(77, 126, 137), Color.FromArgb(10, 21, 33), 145);
         g.FillEllipse(p, planet);
@@ -213,7 +213,7 @@ internal sealed class Hero : Panel {
         using var small = new Font("Segoe UI", 9, FontStyle.Bold);
         using var largeFont = new Font("Segoe UI", 32, FontStyle.Bold);
         using var sub = new Font("Segoe UI", 11);
-        using var teal = new System.Drawing.SolidBrush(Color.FromArgb(163, 219, 202));
+        using var teal = new SolidBrush(Color.FromArgb(163, 219, 202));
         g.DrawString("A PERSISTENT SPACE ADVENTURE", small, teal, 30, 29);
         g.DrawString("A universe\nworth exploring.", largeFont, Brushes.White, 25, 66);
         g.DrawString("Make your home among the stars.", sub, Brushes.LightSteelBlue, 31, 215);
